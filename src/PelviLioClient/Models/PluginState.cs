@@ -1,0 +1,7 @@
+namespace App.Models
+{
+    public class PluginState
+    {
+        public string CurrentScreen { get; set; }
+    }
+}
