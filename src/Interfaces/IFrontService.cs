@@ -1,0 +1,7 @@
+namespace App.Interfaces
+{
+    public interface IFrontService
+    {
+        bool IsFrontRun { get; }
+    }
+}
