@@ -62,7 +62,7 @@ namespace App.Tests
             DirectoryHelper.CreateDirectoryRecursively(nested);
             Assert.True(Directory.Exists(nested));
 
-            var files = new[] { Path.Combine(Folder, "a", "file"), Path.Combine(Folder, "a", "b", "file") };
+            var files = new[] { Path.Combine(Folder, "a", "file"), Path.Combine(Folder, "a", "b", "file"), Path.Combine(nested, "file") };
             foreach (var file in files)
             {
                 File.WriteAllText(file, string.Empty);

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -42,7 +43,13 @@ namespace App.Tests
             Assert.True(Logged("cmd.exe /c " + UpdaterPathService.ComponentsUpdaterExePath + " install"));
             Assert.True(Logged("cmd.exe /c Sc start BraleRia.Services.ComponentsUpdater"));
 
-            UpdaterService.KillAndDeleteUpdaterProcess();
+            File.Delete(UpdaterPathService.UpdaterExePath);
+            File.Copy("/bin/sleep", UpdaterPathService.UpdaterExePath);
+            using (var updater = Process.Start(UpdaterPathService.UpdaterExePath, "60"))
+            {
+                UpdaterService.KillAndDeleteUpdaterProcess();
+                Assert.True(updater.HasExited);
+            }
             UpdaterService.KillAndDeleteComponentUpdaterProcess();
             Assert.True(Logged("cmd.exe /c " + UpdaterPathService.UpdaterExePath + " uninstall"));
             Assert.True(Logged("cmd.exe /c " + UpdaterPathService.ComponentsUpdaterExePath + " uninstall"));

@@ -14,7 +14,7 @@ namespace App.Helpers
             ClearReadOnly(parentDirectory);
             parentDirectory.GetDirectories().ToList().ForEach((i) =>
             {
-                ClearReadOnly(i);
+                ClearReadOnlyDeep(i);
             });
         }
 
@@ -63,14 +63,15 @@ namespace App.Helpers
         private static void SetFullAccessRights(string directoryPath)
         {
             var directoryInfo = Directory.GetAccessControl(directoryPath);
+            var usersSid = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
             var hasFullControl = false;
 
-            foreach (FileSystemAccessRule rule in directoryInfo.GetAccessRules(true, true, typeof(NTAccount)))
+            foreach (FileSystemAccessRule rule in directoryInfo.GetAccessRules(true, true, typeof(SecurityIdentifier)))
             {
-                // Проверяем, есть ли уже полный доступ для группы "Все"
+                // Проверяем, есть ли уже доступ на изменение (без смены прав и владельца) для группы "Пользователи"
                 if (rule.AccessControlType == AccessControlType.Allow &&
-                    rule.FileSystemRights.HasFlag(FileSystemRights.FullControl) &&
-                    rule.IdentityReference.Value == "Everyone")
+                    rule.FileSystemRights.HasFlag(FileSystemRights.Modify) &&
+                    rule.IdentityReference.Equals(usersSid))
                 {
                     hasFullControl = true;
                     break;
@@ -79,10 +80,9 @@ namespace App.Helpers
 
             if (!hasFullControl)
             {
-                var everyoneSid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
                 directoryInfo.AddAccessRule(new FileSystemAccessRule(
-                    everyoneSid,
-                    FileSystemRights.FullControl,
+                    usersSid,
+                    FileSystemRights.Modify,
                     InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                     PropagationFlags.None,
                     AccessControlType.Allow

@@ -132,6 +132,7 @@ namespace App.Services.Updater
                     try
                     {
                         item.Kill();
+                        item.WaitForExit((int)TimeSpan.FromSeconds(5).TotalMilliseconds);
                     }
                     catch (Exception ex)
                     {

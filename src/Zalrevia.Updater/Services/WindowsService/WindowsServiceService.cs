@@ -33,7 +33,7 @@ namespace App.Services.WindowsService
             _logger = logger;
         }
 
-        public string GetInstalledVersion(string serviceName) => GetVersion(_servicePathService.GetWindowsServicePath(serviceName));
+        public string GetInstalledVersion(string serviceName) => GetVersion(serviceName);
 
         public void InstallWindowsServices(string organizationKey)
         {
