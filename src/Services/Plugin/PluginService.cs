@@ -87,8 +87,8 @@ namespace App.Services.Plugin
 
         public void DeleteAllPlugins(string organizationKey)
         {
-            var pluginsToAdded = _updateManifestService.GetPluginsToInstall(organizationKey);
-            pluginsToAdded.Select(item => item.Key).ToList().ForEach(item =>
+            var pluginsToInstall = _updateManifestService.GetPluginsToInstall(organizationKey);
+            pluginsToInstall.Select(item => item.Key).ToList().ForEach(item =>
             {
                 DeletePlugin(item);
             });
@@ -379,8 +379,8 @@ namespace App.Services.Plugin
                 var manifestFilePath = Path.Combine(pluginFolderPath, PluginManifestFileName);
                 if (File.Exists(manifestFilePath))
                 {
-                    var json = File.ReadAllText(manifestFilePath);
-                    return json.FromXml<PluginManifest>();
+                    var xml = File.ReadAllText(manifestFilePath);
+                    return xml.FromXml<PluginManifest>();
                 }
             }
             return new PluginManifest();

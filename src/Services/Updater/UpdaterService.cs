@@ -168,13 +168,13 @@ namespace App.Services.Updater
 
         internal void LoadData(Func<string, byte[]> load, string fromPath, string toPath, string errorMessage)
         {
-            var loadData = load(fromPath);
-            if (loadData == null)
+            var data = load(fromPath);
+            if (data == null)
             {
                 throw new FileNotFoundException(errorMessage);
             }
 
-            File.WriteAllBytes(toPath, loadData);
+            File.WriteAllBytes(toPath, data);
             _logger.Information("Resource {Resource} in {LocalPath} has been loaded.", fromPath, toPath);
         }
     }
