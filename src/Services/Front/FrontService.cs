@@ -12,10 +12,7 @@ namespace App.Services.Front
         {
             get
             {
-                var processes = Process.GetProcesses();
-                var processNames = processes.Select(item => item.ProcessName);
-                var flag = processNames.Contains(IikoFrontProcessName);
-                return flag;
+                return Process.GetProcesses().Select(item => item.ProcessName).Contains(IikoFrontProcessName);
             }
         }
     }
