@@ -101,8 +101,7 @@ namespace App.Services.Front
             }).ToArray();
         }
 
-        private
-        string GetDirectory(string startDirectory, string target, string parent)
+        private string GetDirectory(string startDirectory, string target, string parent)
         {
                     if (startDirectory.Contains("Docker")) { return null; }
                     if (startDirectory.Contains("ProgramData")) { return null; }

@@ -10,8 +10,7 @@ namespace App.Services.Updater
     {
         private const string ComponentsUpdaterPackagesZipName = "Services.ComponentsUpdaterPackages.zip";
 
-        private const string
-            ComponentsUpdaterExeName = "Services.ComponentsUpdater.exe";
+        private const string ComponentsUpdaterExeName = "Services.ComponentsUpdater.exe";
 
         private const string UpdaterPackagesZipName = "Services.UpdaterPackages.zip";
         private const string ComponentsUpdaterFolder = "ComponentsUpdater";
