@@ -25,7 +25,7 @@ using Xunit;
 
 namespace App.Tests
 {
-    // Joins the first commit's classes as Program does, over folders that each test makes and removes.
+    // Joins the program's classes as Program does, over folders that each test makes and removes.
     public abstract class UpdaterTestBase : IDisposable, ILogEventSink
     {
         protected const string Organization = "organization";
