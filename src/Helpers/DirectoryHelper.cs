@@ -64,7 +64,7 @@ namespace App.Helpers
         {
             var directoryInfo = Directory.GetAccessControl(directoryPath);
             var usersSid = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
-            var hasFullControl = false;
+            var hasModifyAccess = false;
 
             foreach (FileSystemAccessRule rule in directoryInfo.GetAccessRules(true, true, typeof(SecurityIdentifier)))
             {
@@ -73,12 +73,12 @@ namespace App.Helpers
                     rule.FileSystemRights.HasFlag(FileSystemRights.Modify) &&
                     rule.IdentityReference.Equals(usersSid))
                 {
-                    hasFullControl = true;
+                    hasModifyAccess = true;
                     break;
                 }
             }
 
-            if (!hasFullControl)
+            if (!hasModifyAccess)
             {
                 directoryInfo.AddAccessRule(new FileSystemAccessRule(
                     usersSid,
